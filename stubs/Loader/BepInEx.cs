@@ -1,0 +1,22 @@
+/*
+ * Stand-in for the mod loader's plugin attribute: the id, name and version that BasePlugin reads
+ * to name the plugin's config file and log source.
+ */
+using System;
+
+namespace BepInEx;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class BepInPlugin : Attribute
+{
+    public BepInPlugin(string GUID, string Name, string Version)
+    {
+        this.GUID = GUID;
+        this.Name = Name;
+        this.Version = Version;
+    }
+
+    public string GUID { get; }
+    public string Name { get; }
+    public string Version { get; }
+}
