@@ -194,6 +194,9 @@ public class DecalTests
         var manager = new EffectManagerBase();
         manager.Init(new GameConfiguration { DecalEffectInstanceLimits = new[] { 5, 6, 7 } });
         Assert.Equal(7, manager._decalEffectInstanceLimits[2]);
+        DecalEffectCollection.SetLimit(DecalCategory.ModelGore, 9);
+        Assert.Equal(9u, DecalEffectCollection.Limits[2]);
+        Assert.False(manager.SortOutBlacklistedDecal(Decals("Decal_Wet", DecalCategory.Blood)));
         Assert.Equal("surface-off-flesh", Surfaces("surface-off-").GetDecalCollection(MaterialType.Flesh, false).AssetGUID);
         var reactions = new ReactionSystem();
         var blood = new GameObject("Decal_Blood_Pool").AddComponent<AbstractPooledDecalEffect>();

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the mod loader's plugin attribute: the id, name and version that BasePlugin reads
- * to name the plugin's config file and log source.
+ * Stand-in for the mod loader's plugin attribute: the id and name that BasePlugin reads to name
+ * the plugin's config file and log source.
  */
 using System;
 
@@ -13,10 +13,8 @@ public class BepInPlugin : Attribute
     {
         this.GUID = GUID;
         this.Name = Name;
-        this.Version = Version;
     }
 
     public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
 }
