@@ -57,9 +57,10 @@ public class ConfigFile
             text.Append('[').Append(section.Key).AppendLine("]");
             foreach (var e in section)
             {
-                string value = Convert.ToString(e.Value(), CultureInfo.InvariantCulture);
+                object raw = e.Value();
+                string value = Convert.ToString(raw, CultureInfo.InvariantCulture);
                 text.AppendLine().AppendLine("## " + e.Description)
-                    .AppendLine($"{e.Key} = {(e.Value() is bool ? value.ToLowerInvariant() : value)}");
+                    .AppendLine($"{e.Key} = {(raw is bool ? value.ToLowerInvariant() : value)}");
             }
 
             text.AppendLine();
