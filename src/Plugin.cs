@@ -1005,10 +1005,11 @@ public class Plugin : BasePlugin
 
         LogUniqueAsset(context, guid, name);
 
-        bool maskVfx = DisableBloodVfx.Value;
+        // A spawn's own parts follow its kind's option: the decal option for a decal spawn, which
+        // needs only that one. A VFX spawn goes on if either option is on, since VFX prefabs can
+        // carry decal children; with only the decal option on, just those are checked.
+        bool maskVfx = isDecal || DisableBloodVfx.Value;
         bool maskDecals = DisableBloodDecals.Value;
-        // A decal spawn needs only the decal option. A VFX spawn goes on if either option is on,
-        // since VFX prefabs can carry decal children.
         if (isDecal && !maskDecals)
         {
             return false;
@@ -1051,12 +1052,13 @@ public class Plugin : BasePlugin
             return false;
         }
 
-        // Whole block requires a blocked name and a root that MarkMixedIfClean judges pure; an
-        // exception here leaves the effect unblocked and falls through to part filtering.
+        // Whole block requires the spawn's own option, a blocked name and a root that
+        // MarkMixedIfClean judges pure; an exception here leaves the effect unblocked and falls
+        // through to part filtering.
         bool wholeEffectBlocked = false;
         try
         {
-            wholeEffectBlocked = ShouldBlockByName(name) && !MarkMixedIfClean(go, name);
+            wholeEffectBlocked = maskVfx && ShouldBlockByName(name) && !MarkMixedIfClean(go, name);
         }
         catch
         {
@@ -1078,11 +1080,12 @@ public class Plugin : BasePlugin
         string firstName;
         int hits = SilenceBloodParts(go, maskVfx, maskDecals, out firstName, found);
         // Partial hits are recorded per instance; the table is cleared whole once it passes 4096
-        // instances.
+        // instances. Neither table is written when only the decal parts were checked, so the
+        // effect option turned on later still applies to this effect.
         if (hits > 0)
         {
             LogUniqueAsset(context + "-PARTS", guid, $"{name}/{firstName} x{hits}");
-            if (goId != 0)
+            if (goId != 0 && maskVfx)
             {
                 if (_silencedParts.Count > 4096)
                 {
@@ -1092,7 +1095,7 @@ public class Plugin : BasePlugin
                 _silencedParts[goId] = found;
             }
         }
-        else if (!string.IsNullOrEmpty(cacheKey))
+        else if (maskVfx && !string.IsNullOrEmpty(cacheKey))
         {
             _cleanEffects.Add(cacheKey);
         }
@@ -1185,7 +1188,7 @@ public class Plugin : BasePlugin
 
     /// <summary>
     /// Silences blood pieces inside one effect while leaving the rest. It checks decal components
-    /// when decals are masked, and child transforms and renderers when either option is on. Each
+    /// when decals are masked, and child transforms and renderers when allowVfx is on. Each
     /// hit is added to found and counted; firstName keeps the first hit for logging.
     /// </summary>
     internal static int SilenceBloodParts(GameObject go, bool allowVfx, bool allowDecals, out string firstName,
@@ -1291,7 +1294,7 @@ public class Plugin : BasePlugin
 
         // The root is excluded below, so a mixed effect whose root name holds "Blood" is not
         // hidden as a whole here.
-        if (allowVfx || allowDecals)
+        if (allowVfx)
         {
             try
             {

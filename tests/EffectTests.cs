@@ -207,10 +207,29 @@ public class EffectTests
     [Fact]
     public void BloodOptionsOff_SpawnEveryEffectUntouched()
     {
-        using var run = new PluginRun("[Blood]", "DisableBloodDecals = false", "DisableBloodVfx = false");
-        AbstractPooledVFX spawned = new EffectManagerBase().SpawnImpactEffect(
-            Ref("off-pure", Effect("Impact_Blood_Spray_Off", "Blood_Mist")));
-        Assert.True(spawned.gameObject.activeSelf);
-        Assert.True(Part(spawned, "Blood_Mist").GetComponent<Renderer>().enabled);
+        using (new PluginRun("[Blood]", "DisableBloodDecals = false", "DisableBloodVfx = false"))
+        {
+            AbstractPooledVFX spawned = new EffectManagerBase().SpawnImpactEffect(
+                Ref("off-pure", Effect("Impact_Blood_Spray_Off", "Blood_Mist")));
+            Assert.True(spawned.gameObject.activeSelf);
+            Assert.True(Part(spawned, "Blood_Mist").GetComponent<Renderer>().enabled);
+        }
+
+        // With the effect option off, a pure blood effect shows and only its decal is off; turned
+        // on at run time, the option hides it from the next spawn on.
+        using (new PluginRun("[Blood]", "DisableBloodVfx = false"))
+        {
+            var manager = new EffectManagerBase();
+            GameObject prefab = Effect("Impact_Blood_Spray_Decal", "Blood_Mist");
+            prefab.AddComponent<DecalProjector>();
+            AbstractPooledVFX spawned = manager.SpawnImpactEffect(Ref("vfx-off-pure", prefab, loaded: false));
+            Assert.True(spawned.gameObject.activeSelf);
+            Assert.True(Part(spawned, "Blood_Mist").GetComponent<Renderer>().enabled);
+            Assert.False(spawned.GetComponent<DecalProjector>().enabled);
+
+            Plugin.DisableBloodVfx.Value = true;
+            spawned.gameObject.SetActive(false);
+            Assert.False(manager.SpawnImpactEffect(Ref("vfx-off-pure", prefab, loaded: false)).gameObject.activeSelf);
+        }
     }
 }
