@@ -46,7 +46,7 @@ public class Plugin : BasePlugin
     /// Assigned at the start of Load; TryPatch and LogUniqueAsset call it directly, so they must
     /// not run before Load.
     /// </summary>
-    internal static ManualLogSource Log;
+    internal static new ManualLogSource Log;
     internal static ConfigEntry<bool> ModEnabled;
     internal static ConfigEntry<bool> DisableBloodDecals;
     internal static ConfigEntry<bool> DisableBloodVfx;
