@@ -1450,21 +1450,21 @@ public class Plugin : BasePlugin
 
             // Organic surfaces, and Vehicle_Flesh when its option is on, count as flesh: their
             // dynamic decal is blocked by GUID without looking at its name.
-            bool flatten = entry!.MaterialType == MaterialType.Organic
-                           || (BlockVehicleFleshImpact.Value && entry!.MaterialType == MaterialType.Vehicle_Flesh);
+            bool flatten = entry.MaterialType == MaterialType.Organic
+                           || (BlockVehicleFleshImpact.Value && entry.MaterialType == MaterialType.Vehicle_Flesh);
 
             // Impact VFX are always judged by name, even on flesh, so harmless sparks or dust on
             // organic targets are kept.
-            if (entry!.AssetReference is not null)
+            if (entry.AssetReference is not null)
             {
-                ShouldBlockAssetReference(entry!.AssetReference, "PreloadImpact");
+                ShouldBlockAssetReference(entry.AssetReference, "PreloadImpact");
             }
 
-            if (entry!.RandomAssetReferences is not null)
+            if (entry.RandomAssetReferences is not null)
             {
-                for (int r = 0; r < entry!.RandomAssetReferences.Length; r++)
+                for (int r = 0; r < entry.RandomAssetReferences.Length; r++)
                 {
-                    AssetReferenceGameObject rnd = entry!.RandomAssetReferences[r];
+                    AssetReferenceGameObject rnd = entry.RandomAssetReferences[r];
                     if (rnd is not null)
                     {
                         ShouldBlockAssetReference(rnd, "PreloadImpactRnd");
@@ -1474,15 +1474,15 @@ public class Plugin : BasePlugin
 
             // Other materials get a normal name-based decal verdict, for example a scorch decal on
             // metal stays allowed.
-            if (entry!.DynamicDecalReference is not null)
+            if (entry.DynamicDecalReference is not null)
             {
                 if (flatten)
                 {
-                    RegisterBlockedGuid(entry!.DynamicDecalReference.AssetGUID, true);
+                    RegisterBlockedGuid(entry.DynamicDecalReference.AssetGUID, true);
                 }
                 else
                 {
-                    ShouldBlockAssetReference(entry!.DynamicDecalReference, "PreloadImpactDecal", true);
+                    ShouldBlockAssetReference(entry.DynamicDecalReference, "PreloadImpactDecal", true);
                 }
             }
         }
@@ -1519,27 +1519,27 @@ public class Plugin : BasePlugin
             // Flatten needs at least one red bit and no other bit. Vehicle_OrangeReddish alone
             // flattens; Vehicle_OrangeReddish plus any non-red flag does not, so shared decals on
             // other surfaces survive.
-            bool flatten = ((entry!.MaterialTypeFlag & red) != 0)
-                           && ((entry!.MaterialTypeFlag & ~red) == 0);
+            bool flatten = ((entry.MaterialTypeFlag & red) != 0)
+                           && ((entry.MaterialTypeFlag & ~red) == 0);
 
-            if (entry!.DynamicDecalReference is not null)
+            if (entry.DynamicDecalReference is not null)
             {
                 if (flatten)
                 {
-                    RegisterBlockedGuid(entry!.DynamicDecalReference.AssetGUID, true);
+                    RegisterBlockedGuid(entry.DynamicDecalReference.AssetGUID, true);
                 }
                 else
                 {
-                    ShouldBlockAssetReference(entry!.DynamicDecalReference, "PreloadDecal", true);
+                    ShouldBlockAssetReference(entry.DynamicDecalReference, "PreloadDecal", true);
                 }
             }
 
             // Randomized collections follow the same rule as the dynamic decal of the entry.
-            if (entry!.RandomizedDecalCollections is not null)
+            if (entry.RandomizedDecalCollections is not null)
             {
-                for (int c = 0; c < entry!.RandomizedDecalCollections.Length; c++)
+                for (int c = 0; c < entry.RandomizedDecalCollections.Length; c++)
                 {
-                    AssetReferenceDecalEffectCollection col = entry!.RandomizedDecalCollections[c];
+                    AssetReferenceDecalEffectCollection col = entry.RandomizedDecalCollections[c];
                     if (col is not null)
                     {
                         if (flatten)
