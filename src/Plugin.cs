@@ -366,19 +366,9 @@ public class Plugin : BasePlugin
             return Array.Empty<string>();
         }
 
-        // TrimEntries together with RemoveEmptyEntries already discards blank parts; for example "
-        // blood, ,gore " becomes ["blood","gore"].
-        string[] parts = raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        List<string> result = new(parts.Length);
-        foreach (string part in parts)
-        {
-            if (!string.IsNullOrWhiteSpace(part))
-            {
-                result.Add(part);
-            }
-        }
-
-        return result.ToArray();
+        // TrimEntries together with RemoveEmptyEntries discards blank parts; for example
+        // " blood, ,gore " becomes ["blood","gore"].
+        return raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
     /// <summary>
