@@ -1440,8 +1440,8 @@ public class Plugin : BasePlugin
 
             // Organic surfaces, and Vehicle_Flesh when its option is on, count as flesh: their
             // dynamic decal is blocked by GUID without looking at its name.
-            bool flatten = entry.MaterialType == MaterialType.Organic
-                           || (BlockVehicleFleshImpact.Value && entry.MaterialType == MaterialType.Vehicle_Flesh);
+            bool blockByGuid = entry.MaterialType == MaterialType.Organic
+                               || (BlockVehicleFleshImpact.Value && entry.MaterialType == MaterialType.Vehicle_Flesh);
 
             // Impact VFX are always judged by name, even on flesh, so harmless sparks or dust on
             // organic targets are kept.
@@ -1466,7 +1466,7 @@ public class Plugin : BasePlugin
             // metal stays allowed.
             if (entry.DynamicDecalReference is not null)
             {
-                if (flatten)
+                if (blockByGuid)
                 {
                     RegisterBlockedGuid(entry.DynamicDecalReference.AssetGUID, true);
                 }
@@ -1506,15 +1506,15 @@ public class Plugin : BasePlugin
                 continue;
             }
 
-            // Flatten needs at least one red bit and no other bit. Vehicle_OrangeReddish alone
-            // flattens; Vehicle_OrangeReddish plus any non-red flag does not, so shared decals on
-            // other surfaces survive.
-            bool flatten = ((entry.MaterialTypeFlag & red) != 0)
-                           && ((entry.MaterialTypeFlag & ~red) == 0);
+            // Blocking by GUID needs at least one red bit and no other bit. Vehicle_OrangeReddish
+            // alone is blocked so; Vehicle_OrangeReddish plus any non-red flag is not, so shared
+            // decals on other surfaces survive.
+            bool blockByGuid = ((entry.MaterialTypeFlag & red) != 0)
+                               && ((entry.MaterialTypeFlag & ~red) == 0);
 
             if (entry.DynamicDecalReference is not null)
             {
-                if (flatten)
+                if (blockByGuid)
                 {
                     RegisterBlockedGuid(entry.DynamicDecalReference.AssetGUID, true);
                 }
@@ -1532,7 +1532,7 @@ public class Plugin : BasePlugin
                     AssetReferenceDecalEffectCollection col = entry.RandomizedDecalCollections[c];
                     if (col is not null)
                     {
-                        if (flatten)
+                        if (blockByGuid)
                         {
                             RegisterBlockedGuid(col.AssetGUID, true);
                         }
